@@ -264,15 +264,16 @@ namespace syntax.Cache.AppSettings
                                     // A second, always optional file holds environment-specific
                                     // overrides: with ASPNETCORE_ENVIRONMENT set to Production,
                                     // /app/appsettings.yml becomes
-                                    // /app/appsettings.Production.yml. Because it is added after
-                                    // the base file, its keys win.
-                                    configurationBuilder.AddYamlFile(configurationFile.Replace(".", $".{Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT")}."), true, cacheConfigurationSource.DoReloadOnChange);
+                                    // /app/appsettings.Production.yml; only the file name changes,
+                                    // not the folder. Because it is added after the base file, its
+                                    // keys win.
+                                    configurationBuilder.AddYamlFile(Path.Combine(Path.GetDirectoryName(configurationFile), Path.GetFileName(configurationFile).Replace(".", $".{Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT")}.")), true, cacheConfigurationSource.DoReloadOnChange);
                                     break;
                                 default:
                                     configurationBuilder.AddJsonFile(configurationFile, cacheConfigurationSource.IsOptional, cacheConfigurationSource.DoReloadOnChange);
                                     // Same override for JSON, e.g. appsettings.json becomes
                                     // appsettings.Development.json for Development.
-                                    configurationBuilder.AddJsonFile(configurationFile.Replace(".", $".{Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT")}."), true, cacheConfigurationSource.DoReloadOnChange);
+                                    configurationBuilder.AddJsonFile(Path.Combine(Path.GetDirectoryName(configurationFile), Path.GetFileName(configurationFile).Replace(".", $".{Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT")}.")), true, cacheConfigurationSource.DoReloadOnChange);
                                     break;
                             }
 
@@ -293,6 +294,12 @@ namespace syntax.Cache.AppSettings
                         Configuration = configurationBuilder.Build();
                         ConfigurationHandler = new ConfigurationHandler(Configuration);
                     }
+                }
+
+                // invalidate cache to re-query all settings, this class's own ones included
+                if (!isInitCall)
+                {
+                    Clear();
                 }
 
                 // query settings
@@ -341,17 +348,12 @@ namespace syntax.Cache.AppSettings
                                 }
                             }
 
-                            // With Configuration already set, this call skips building, re-reads
-                            // this class's settings and clears all cached values, so later Gets
+                            // With Configuration already set, this call skips building, clears
+                            // all cached values and re-reads this class's settings, so later Gets
                             // read the new configuration.
                             InitCache(false, cacheConfigurationSources);
                         }
                     );
-                }
-                else
-                {
-                    // invalidate cache to re-query all settings
-                    Clear();
                 }
             }
             catch (Exception ex)
@@ -372,7 +374,7 @@ namespace syntax.Cache.AppSettings
         public bool Reload()
         {
             // Passes no sources, so this succeeds only when Configuration and ConfigurationHandler
-            // are set; it re-reads settings and clears the cache.
+            // are set; it clears the cache and re-reads settings.
             return InitCache(false, null);
         }
 
@@ -401,7 +403,7 @@ namespace syntax.Cache.AppSettings
 
         public virtual Task<T> GetAsync<T>(string key)
         {
-            return Task.FromResult<T>(default);
+            return Task.FromResult(Get<T>(key));
         }
 
         public async Task<T> GetOrAddAsync<T>(string key, Func<Task<T>> valueFactoryTask)

@@ -1,8 +1,8 @@
 /*
  * Defines the contract that AppSettingsCache implements: reading settings by key through a memory
  * cache, adding or removing entries, and reinitializing from configuration sources. Every value
- * read is cached per key until Remove, Clear or a reload. In AppSettingsCache a reload re-reads
- * the class's own settings and then clears the cache, so other values are read again from the
+ * read is cached per key until Remove, Clear or a reload. In AppSettingsCache a reload clears the
+ * cache and then re-reads the class's own settings, so other values are read again from the
  * configuration on their next request.
  */
 using Microsoft.Extensions.Caching.Memory;
@@ -126,7 +126,7 @@ public interface IAppSettingsCache
     /// <summary>
     /// In AppSettingsCache this wraps the arguments in one non-optional source and reinitializes
     /// with it. The new files are read only if no Configuration exists yet; otherwise the existing
-    /// one is kept. On success, the class's own settings are re-read and all cached values cleared.
+    /// one is kept. On success, all cached values are cleared and the class's own settings re-read.
     /// </summary>
     bool Reload(string configurationFilePath, string configurationFileName, string envFilePath, string envFileName, bool doReloadOnChange, bool applyEnvironmentVariables);
 
