@@ -11,7 +11,7 @@ var levelSwitch = new LoggingLevelSwitch();
 LoggingLevelSwitchContainer.LoggingLevelSwitches["Example"] = new() { ["Default"] = levelSwitch };
 Log.Logger = new LoggerConfiguration().MinimumLevel.ControlledBy(levelSwitch).WriteTo.Console().CreateLogger();
 
-var folder = args.Length > 0 ? args[0] : AppContext.BaseDirectory;
+var folder = args.Length > 0 ? Path.GetFullPath(args[0]) : AppContext.BaseDirectory;
 var cache = new AppSettingsCache(folder, "appsettings.json", folder, ".env", false, true);
 
 Console.WriteLine($"Greeting: {cache.Get<string>("Greeting")}");
