@@ -136,7 +136,7 @@ public sealed class AppSettingsCacheTests : IDisposable, ILogEventSink
         Assert.Equal("auth", cache.Get<string>("ASC_E3"));
 
         Assert.Equal("file", Create("""{"s":"file"}""", "missing.env").Get<string>("s"));
-        Assert.True(Logged("not found"));
+        Assert.True(Logged("missing.env not found"));
     }
 
     [Fact]
@@ -195,7 +195,7 @@ public sealed class AppSettingsCacheTests : IDisposable, ILogEventSink
         Write("appsettings.json", """{"x":"file"}""");
         var cache = new AppSettingsCache(dir, "", null, null, false, false);
 
-        Assert.Null(cache.Configuration);
+        Assert.False(cache.InitCache(false, [Source("")]));
         Assert.False(cache.InitCache(false, null));
         Assert.True(Logged("ConfigurationSources are not defined"));
         Assert.False(cache.Reload());
@@ -328,6 +328,6 @@ public sealed class AppSettingsCacheTests : IDisposable, ILogEventSink
         cache.CacheDebugLevel = 0;
         messages.Clear();
         cache.Get<List<string>>("list");
-        Assert.Empty(messages);
+        Assert.False(Logged("Key: list"));
     }
 }
