@@ -231,7 +231,7 @@ namespace syntax.Cache.AppSettings
                                 }
                                 envFiles.Add(envFile);
                                 // add docker.env if exists and is docker container => prefer docker.env over .env
-                                var envDockerFile = envFile.Replace(".env", ".docker.env");
+                                var envDockerFile = Path.Combine(Path.GetDirectoryName(envFile), Path.GetFileName(envFile).Replace(".env", ".docker.env"));
                                 // For a file named app.env this checks app.docker.env, which is
                                 // added only when IS_DOCKER_CONTAINER marks a container.
                                 if (isDockerContainer && File.Exists(envDockerFile))
@@ -239,7 +239,7 @@ namespace syntax.Cache.AppSettings
                                     envFiles.Add(envDockerFile);
                                 }
                                 // add auth.env if exists => prefer auth.env over all other .env files
-                                var envCallerFile = envFile.Replace(".env", ".auth.env");
+                                var envCallerFile = Path.Combine(Path.GetDirectoryName(envFile), Path.GetFileName(envFile).Replace(".env", ".auth.env"));
                                 // For app.env this is app.auth.env, added last whether or not the
                                 // container flag is set.
                                 if (File.Exists(envCallerFile))
@@ -395,9 +395,10 @@ namespace syntax.Cache.AppSettings
                         new CacheConfigurationSource(configurationFilePath, configurationFileName, envFilePath, envFileName, false, doReloadOnChange, applyEnvironmentVariables)
                     };
 
-            // Builds a single non-optional source, as the matching constructor does. InitCache
-            // reads it only when no Configuration exists yet; otherwise the existing configuration
-            // is kept.
+            // Builds a single non-optional source, as the matching constructor does. Dropping the
+            // current Configuration makes InitCache build from it; the handler stays until the
+            // new one is built.
+            Configuration = null;
             return InitCache(false, cacheConfigurationSources);
         }
 
@@ -545,8 +546,8 @@ namespace syntax.Cache.AppSettings
         /// <returns>The value that was stored in the cache.</returns>
         public T Set<T>(string key, T value)
         {
-            // Because this goes through GetOrAdd, an existing entry for the key is kept and
-            // returned; the given value is stored only when the key is absent.
+            // An existing entry for the key is removed first, so the given value replaces it.
+            Remove(key);
             return GetOrAdd(key, () => value);
         }
 

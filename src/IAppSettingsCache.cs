@@ -125,8 +125,8 @@ public interface IAppSettingsCache
     bool Reload();
     /// <summary>
     /// In AppSettingsCache this wraps the arguments in one non-optional source and reinitializes
-    /// with it. The new files are read only if no Configuration exists yet; otherwise the existing
-    /// one is kept. On success, all cached values are cleared and the class's own settings re-read.
+    /// with it, building a new Configuration from the new files. On success, all cached values are
+    /// cleared and the class's own settings re-read.
     /// </summary>
     bool Reload(string configurationFilePath, string configurationFileName, string envFilePath, string envFileName, bool doReloadOnChange, bool applyEnvironmentVariables);
 

@@ -1,6 +1,6 @@
 /*
  * One test per job of AppSettingsCache, each on settings files written into a temporary folder
- * whose name holds a dot, then the rules and error paths those jobs rest on. Tests set process
+ * whose name holds ".env", then the rules and error paths those jobs rest on. Tests set process
  * environment variables and the global Serilog logger, so none run in parallel.
  */
 using ConfigurationBridge.Configuration.Intermediaries;
@@ -20,7 +20,7 @@ namespace syntax.Cache.AppSettings.Tests;
 
 public sealed class AppSettingsCacheTests : IDisposable, ILogEventSink
 {
-    private readonly string dir = Directory.CreateTempSubdirectory("settings.").FullName;
+    private readonly string dir = Directory.CreateTempSubdirectory("settings.env.").FullName;
     private readonly List<string> messages = [];
     private static readonly string[] Variables = ["ASC_E1", "ASC_E2", "ASC_E3", "ASC_PORT", "IS_DOCKER_CONTAINER", "ASPNETCORE_ENVIRONMENT"];
 
@@ -222,9 +222,10 @@ public sealed class AppSettingsCacheTests : IDisposable, ILogEventSink
 
         Assert.Equal(1, cache.GetOrAdd("k", () => 1));
         Assert.Equal(1, cache.GetOrAdd("k", () => 2, new MemoryCacheEntryOptions()));
-        Assert.Equal(1, cache.Set("k", 3));
-        cache.Remove("k");
         Assert.Equal(3, cache.Set("k", 3));
+        Assert.Equal(3, cache.GetOrAdd("k", () => 1));
+        cache.Remove("k");
+        Assert.Equal(1, cache.GetOrAdd("k", () => 1));
         cache.Clear();
         Assert.Equal(4, cache.GetOrAdd("k", () => 4));
         Assert.Equal(5, await cache.GetOrAddAsync("a", () => Task.FromResult(5)));
@@ -259,8 +260,8 @@ public sealed class AppSettingsCacheTests : IDisposable, ILogEventSink
 
         cache.Configuration["configurationSource"] = "three";
         Assert.True(cache.Reload(dir, "other.json", null, null, false, false));
-        Assert.Equal("three", cache.ConfigurationSource);
-        Assert.Null(cache.Get<string>("o"));
+        Assert.Null(cache.ConfigurationSource);
+        Assert.Equal("other", cache.Get<string>("o"));
     }
 
     [Fact]
