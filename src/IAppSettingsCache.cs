@@ -16,7 +16,7 @@ namespace syntax.Cache.AppSettings;
 /// In AppSettingsCache, InitCache with isInitCall true is the call that registers the change
 /// callback, and false marks a reload that clears the cache instead; passing true again registers a
 /// second callback. Get converts the configuration string to T, while GetOrAdd and Set store
-/// whatever the caller supplies, and Set keeps an existing entry rather than replacing it. Keys
+/// whatever the caller supplies, and Set replaces an existing entry. Keys
 /// form one namespace shared by all these methods and by AppSettingsCache's connection entries.
 /// </summary>
 public interface IAppSettingsCache
