@@ -239,12 +239,12 @@ namespace syntax.Cache.AppSettings
                                     envFiles.Add(envDockerFile);
                                 }
                                 // add auth.env if exists => prefer auth.env over all other .env files
-                                var envCallerFile = Path.Combine(Path.GetDirectoryName(envFile), Path.GetFileName(envFile).Replace(".env", ".auth.env"));
+                                var envAuthFile = Path.Combine(Path.GetDirectoryName(envFile), Path.GetFileName(envFile).Replace(".env", ".auth.env"));
                                 // For app.env this is app.auth.env, added last whether or not the
                                 // container flag is set.
-                                if (File.Exists(envCallerFile))
+                                if (File.Exists(envAuthFile))
                                 {
-                                    envFiles.Add(envCallerFile);
+                                    envFiles.Add(envAuthFile);
                                 }
                                 // Files are loaded in list order: base, then docker, then auth.
                                 // This runs before Build, where AddEnvironmentVariables below
@@ -331,19 +331,19 @@ namespace syntax.Cache.AppSettings
                             // Logging:Logger:Api:LogLevel:Default set to "warning" parses
                             // case-insensitively to Warning, and a missing key resets the switch
                             // to Information.
-                            foreach (var lls in LoggingLevelSwitchContainer.LoggingLevelSwitches)
+                            foreach (var loggerSwitches in LoggingLevelSwitchContainer.LoggingLevelSwitches)
                             {
-                                foreach (var lls2 in LoggingLevelSwitchContainer.LoggingLevelSwitches[lls.Key])
+                                foreach (var levelSwitch in LoggingLevelSwitchContainer.LoggingLevelSwitches[loggerSwitches.Key])
                                 {
-                                    var oldValue = lls2.Value.MinimumLevel;
-                                    lls2.Value.MinimumLevel = (LogEventLevel)Enum.Parse(typeof(LogEventLevel), Configuration.GetValue<string>($"Logging:Logger:{lls.Key}:LogLevel:{lls2.Key}", LogEventLevel.Information.ToString()), true);
-                                    if (oldValue != lls2.Value.MinimumLevel)
+                                    var oldValue = levelSwitch.Value.MinimumLevel;
+                                    levelSwitch.Value.MinimumLevel = (LogEventLevel)Enum.Parse(typeof(LogEventLevel), Configuration.GetValue<string>($"Logging:Logger:{loggerSwitches.Key}:LogLevel:{levelSwitch.Key}", LogEventLevel.Information.ToString()), true);
+                                    if (oldValue != levelSwitch.Value.MinimumLevel)
                                     {
-                                        Log.Warning("Log level for logger {0}:{1} changed from {2} to {3}", lls.Key, lls2.Key, oldValue, lls2.Value.MinimumLevel);
+                                        Log.Warning("Log level for logger {0}:{1} changed from {2} to {3}", loggerSwitches.Key, levelSwitch.Key, oldValue, levelSwitch.Value.MinimumLevel);
                                     }
                                     else
                                     {
-                                        Log.Information("Log level for logger {0}:{1} remained {2}", lls.Key, lls2.Key, lls2.Value.MinimumLevel);
+                                        Log.Information("Log level for logger {0}:{1} remained {2}", loggerSwitches.Key, levelSwitch.Key, levelSwitch.Value.MinimumLevel);
                                     }
                                 }
                             }
@@ -610,11 +610,11 @@ namespace syntax.Cache.AppSettings
                 // Booleans first go through ConversionFx.StringToBoolean. Any other type falls to
                 // the last branch, where a string is returned as it is.
                 if (result.ValueType == typeof(int)) { result.ValueTypeName = "int32"; result.ValueDeserialized = string.IsNullOrEmpty(value) ? default : (T)Convert.ChangeType(value, typeof(T)); }
-                else if (result.ValueType == typeof(int?)) { result.ValueTypeName = "int32"; result.IsNullable = true; var fallbackType = Nullable.GetUnderlyingType(result.ValueType) ?? result.ValueType; result.ValueDeserialized = string.IsNullOrEmpty(value) ? default : (T)Convert.ChangeType(value, fallbackType); }
+                else if (result.ValueType == typeof(int?)) { result.ValueTypeName = "int32"; result.IsNullable = true; var underlyingType = Nullable.GetUnderlyingType(result.ValueType) ?? result.ValueType; result.ValueDeserialized = string.IsNullOrEmpty(value) ? default : (T)Convert.ChangeType(value, underlyingType); }
                 else if (result.ValueType == typeof(long)) { result.ValueTypeName = "int64"; result.ValueDeserialized = string.IsNullOrEmpty(value) ? default : (T)Convert.ChangeType(value, typeof(T)); }
-                else if (result.ValueType == typeof(long?)) { result.ValueTypeName = "int64"; result.IsNullable = true; var fallbackType = Nullable.GetUnderlyingType(result.ValueType) ?? result.ValueType; result.ValueDeserialized = string.IsNullOrEmpty(value) ? default : (T)Convert.ChangeType(value, fallbackType); }
+                else if (result.ValueType == typeof(long?)) { result.ValueTypeName = "int64"; result.IsNullable = true; var underlyingType = Nullable.GetUnderlyingType(result.ValueType) ?? result.ValueType; result.ValueDeserialized = string.IsNullOrEmpty(value) ? default : (T)Convert.ChangeType(value, underlyingType); }
                 else if (result.ValueType == typeof(bool)) { result.ValueTypeName = "bool"; result.ValueDeserialized = string.IsNullOrEmpty(value) ? default : (T)Convert.ChangeType(ConversionFx.StringToBoolean(value), typeof(T)); }
-                else if (result.ValueType == typeof(bool?)) { result.ValueTypeName = "bool"; result.IsNullable = true; var fallbackType = Nullable.GetUnderlyingType(result.ValueType) ?? result.ValueType; result.ValueDeserialized = string.IsNullOrEmpty(value) ? default : (T)Convert.ChangeType(ConversionFx.StringToBoolean(value), fallbackType); }
+                else if (result.ValueType == typeof(bool?)) { result.ValueTypeName = "bool"; result.IsNullable = true; var underlyingType = Nullable.GetUnderlyingType(result.ValueType) ?? result.ValueType; result.ValueDeserialized = string.IsNullOrEmpty(value) ? default : (T)Convert.ChangeType(ConversionFx.StringToBoolean(value), underlyingType); }
                 else if (result.ValueType == typeof(char[])) { result.CollectionTypeName = "array"; result.ValueTypeName = "string"; result.ValueDeserialized = JsonConvert.DeserializeObject<T>(value); }
                 else if (result.ValueType.IsGenericType && result.ValueType.GetGenericTypeDefinition() == typeof(List<>)) { result.CollectionTypeName = "list"; result.ValueDeserialized = JsonConvert.DeserializeObject<T>(value); }
                 else if (result.ValueType.IsGenericType && result.ValueType.GetGenericTypeDefinition() == typeof(Dictionary<,>)) { result.CollectionTypeName = "dict"; result.ValueDeserialized = JsonConvert.DeserializeObject<T>(value); }
