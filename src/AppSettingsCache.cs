@@ -286,7 +286,7 @@ namespace syntax.Cache.AppSettings
                             }
                             // Enables ${name} placeholders in values, which are resolved against
                             // other configuration entries when a value is read.
-                            configurationBuilder.EnableSubstitutions("${", "}", (UnresolvedVariableBehaviour)2);
+                            configurationBuilder.EnableSubstitutions("${", "}", UnresolvedVariableBehaviour.ReplaceWithEmpty);
                         }
 
                         // Built once after all sources are added, so one configuration covers
@@ -459,7 +459,7 @@ namespace syntax.Cache.AppSettings
                             // A 70-character value is logged as its first 50 characters followed
                             // by "..."; the value appears only when CacheDebugLevel is above 1 or
                             // Debug logging is on.
-                            Log.Information("{CacheType}: \"{CacheKey}\"{CacheDetail}", CacheType, key, CacheDebugLevel > 1 || Log.IsEnabled(LogEventLevel.Debug) ? ": \"" + (Convert.ToString(res.ValueSerialized).Length > 50 ? Convert.ToString(res.ValueSerialized).Substring(0, 50) + "..." : res.ValueSerialized) + "\"" : string.Empty);
+                            Log.Information("{CacheType}: \"{CacheKey}\"{CacheDetail}", CacheType, key, CacheDebugLevel > 1 || Log.IsEnabled(LogEventLevel.Debug) ? ": \"" + (res.ValueSerialized.Length > 50 ? res.ValueSerialized.Substring(0, 50) + "..." : res.ValueSerialized) + "\"" : string.Empty);
                         }
                     }
 

@@ -6,7 +6,6 @@
  */
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
-using ConfigurationSourceFileType = syntax.Cache.AppSettings.ConfigurationSourceFileType;
 
 namespace syntax.Cache.AppSettings;
 
